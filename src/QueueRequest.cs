@@ -18,8 +18,8 @@ namespace Evlera.Helper
 
         public System.DateTime CreatedUtc;
         public string ReqId = "";
-        public string Action = "";          // "hide" | "unhide"
-        public string JobId = "";           // unhide only
+        public string Action = "";          // "hide" | "restore" | "cancel"
+        public string JobId = "";           // restore and cancel only
         public string RestoreAt = "";       // hide only
         public List<string> Items = new List<string>();
         public string OwnerSid = "";        // the profile this request came from
@@ -30,7 +30,7 @@ namespace Evlera.Helper
 
         /// <summary>
         /// A hide's identity is DERIVED from the request id, never taken from the
-        /// requester; an unhide names the job it targets.
+        /// requester; a restore or cancel names the job it targets.
         /// </summary>
         public string TargetJobId
         {

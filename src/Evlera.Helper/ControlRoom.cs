@@ -18,9 +18,9 @@ namespace Evlera.Helper
             if (found == null)
             {
                 string f = System.IO.Path.Combine(store.JobsDir, jobId + ".json");
-                Presence rp = Fs.Probe(f);
-                if (rp == Presence.Present) { detail = "the job record cannot be read"; return 7; }
-                if (rp == Presence.Unknown) { detail = "the job record could not be looked up"; return 9; }
+                Fs.Presence rp = Fs.Probe(f);
+                if (rp == Fs.Presence.Present) { detail = "the job record cannot be read"; return 7; }
+                if (rp == Fs.Presence.Unknown) { detail = "the job record could not be looked up"; return 9; }
                 detail = "no such job"; return 3;
             }
 

@@ -89,9 +89,9 @@ namespace Evlera.Helper
 
             foreach (string file in new string[] { LockPath(store), MarkerPath(store), MarkerLockPath(store), CloseLockPath(store), Path.Combine(store.Root, "helper-log.jsonl") })
             {
-                Presence presence = Fs.Probe(file);
-                if (presence == Presence.Absent) continue;
-                if (presence == Presence.Unknown)
+                Fs.Presence presence = Fs.Probe(file);
+                if (presence == Fs.Presence.Absent) continue;
+                if (presence == Fs.Presence.Unknown)
                 {
                     why = file + ": could not be examined";
                     return false;
@@ -126,7 +126,7 @@ namespace Evlera.Helper
                 }
 
                 string ownerWhy;
-                if (Store.CheckOwner(file, out ownerWhy) != Store.OwnerCheck.Trusted)
+                if (Store.CheckOwner(file, out ownerWhy) != Store.OwnerVerdict.Trusted)
                 {
                     why = file + ": " + ownerWhy;
                     return false;
@@ -191,19 +191,19 @@ namespace Evlera.Helper
             return new Marker { Pid = pid, StartedAt = startedAt, Token = parts[3] };
         }
 
-        private static Presence ReadMarker(Store store, out string raw)
+        private static Fs.Presence ReadMarker(Store store, out string raw)
         {
             raw = null;
-            Presence presence = Fs.Probe(MarkerPath(store));
-            if (presence != Presence.Present) return presence;
+            Fs.Presence presence = Fs.Probe(MarkerPath(store));
+            if (presence != Fs.Presence.Present) return presence;
             try
             {
                 raw = File.ReadAllText(MarkerPath(store), Encoding.UTF8);
-                return Presence.Present;
+                return Fs.Presence.Present;
             }
             catch
             {
-                return Presence.Unknown;
+                return Fs.Presence.Unknown;
             }
         }
 
@@ -269,9 +269,9 @@ namespace Evlera.Helper
                     return true;
                 }
                 string raw;
-                Presence presence = ReadMarker(store, out raw);
-                if (presence == Presence.Absent) return false;
-                if (presence == Presence.Unknown)
+                Fs.Presence presence = ReadMarker(store, out raw);
+                if (presence == Fs.Presence.Absent) return false;
+                if (presence == Fs.Presence.Unknown)
                 {
                     why = "the marker could not be examined";
                     return true;
@@ -297,7 +297,7 @@ namespace Evlera.Helper
                     why = "a marker left by a finished process could not be removed";
                     return true;
                 }
-                if (Fs.Probe(MarkerPath(store)) != Presence.Absent)
+                if (Fs.Probe(MarkerPath(store)) != Fs.Presence.Absent)
                 {
                     why = "a marker left by a finished process could not be removed";
                     return true;
@@ -350,13 +350,13 @@ namespace Evlera.Helper
             {
                 if (markerLock == null) return 6;
                 string raw;
-                Presence presence = ReadMarker(store, out raw);
-                if (presence == Presence.Unknown)
+                Fs.Presence presence = ReadMarker(store, out raw);
+                if (presence == Fs.Presence.Unknown)
                 {
                     log.Write("gate-close-failed", new Dictionary<string, object> { { "reason", "the existing marker could not be examined" } });
                     return 6;
                 }
-                Marker existing = presence == Presence.Present ? Parse(raw) : null;
+                Marker existing = presence == Fs.Presence.Present ? Parse(raw) : null;
                 if (existing != null && existing.Pid == ownerPid && existing.StartedAt == ownerStart)
                 {
                     written = raw;
@@ -396,7 +396,7 @@ namespace Evlera.Helper
                 using (SafeFileHandle markerLock = TakeMarkerLock(store))
                 {
                     string current = null;
-                    if (markerLock == null || ReadMarker(store, out current) != Presence.Present || !string.Equals(current, written, StringComparison.Ordinal))
+                    if (markerLock == null || ReadMarker(store, out current) != Fs.Presence.Present || !string.Equals(current, written, StringComparison.Ordinal))
                     {
                         log.Write("gate-close-lost", new Dictionary<string, object> { { "note", "the marker is no longer the one this call wrote; not reporting closed" } });
                         return 6;
@@ -413,7 +413,7 @@ namespace Evlera.Helper
             {
                 if (markerLock == null) return;
                 string raw;
-                if (ReadMarker(store, out raw) == Presence.Present && string.Equals(raw, expected, StringComparison.Ordinal))
+                if (ReadMarker(store, out raw) == Fs.Presence.Present && string.Equals(raw, expected, StringComparison.Ordinal))
                 {
                     try { File.Delete(MarkerPath(store)); }
                     catch { }
@@ -433,13 +433,13 @@ namespace Evlera.Helper
             {
                 if (markerLock == null) return 6;
                 string raw;
-                Presence presence = ReadMarker(store, out raw);
-                if (presence == Presence.Absent)
+                Fs.Presence presence = ReadMarker(store, out raw);
+                if (presence == Fs.Presence.Absent)
                 {
                     log.Write("gate-opened", null);
                     return 0;
                 }
-                if (presence == Presence.Unknown)
+                if (presence == Fs.Presence.Unknown)
                 {
                     log.Write("gate-open-failed", new Dictionary<string, object> { { "reason", "the marker could not be examined" } });
                     return 6;
@@ -460,7 +460,7 @@ namespace Evlera.Helper
                 {
                     log.Write("gate-open-failed", new Dictionary<string, object> { { "error", e.Message } });
                 }
-                bool opened = Fs.Probe(MarkerPath(store)) == Presence.Absent;
+                bool opened = Fs.Probe(MarkerPath(store)) == Fs.Presence.Absent;
                 log.Write(opened ? "gate-opened" : "gate-still-closed", null);
                 return opened ? 0 : 6;
             }

@@ -109,7 +109,7 @@ namespace Evlera.Helper
             {
                 System.IO.File.WriteAllText(tmp, text,
                     new System.Text.UTF8Encoding(false));
-                if (Fs.Probe(path) == Presence.Absent)
+                if (Fs.Probe(path) == Fs.Presence.Absent)
                 {
                     System.IO.File.Move(tmp, path);
                 }
@@ -128,7 +128,7 @@ namespace Evlera.Helper
             catch (Exception exc)
             {
                 error = exc.Message;
-                try { if (Fs.Probe(tmp) != Presence.Absent) System.IO.File.Delete(tmp); }
+                try { if (Fs.Probe(tmp) != Fs.Presence.Absent) System.IO.File.Delete(tmp); }
                 catch (Exception) { }
                 return false;
             }
@@ -148,11 +148,11 @@ namespace Evlera.Helper
             {
                 log.Write("publish-refused", new Dictionary<string, object>
                 { { "reason", "not running from the runtime folder the markers would name" } });
-                return HelperExit.Usage;
+                return ExitCodes.BadArgument;
             }
             bool verified = Schedule.AllVerified(log);
             bool key = Fs.Probe(System.IO.Path.Combine(store.StateDir, "records.key"))
-                == Presence.Present;
+                == Fs.Presence.Present;
             if (!verified || !key)
             {
                 // A marker left from an earlier run is withdrawn as well.
@@ -160,23 +160,23 @@ namespace Evlera.Helper
                 { { "tasksVerified", verified }, { "keyPresent", key },
                   { "note", "nothing published; the queue marker is withdrawn" } });
                 RetireApply(store, log);
-                return HelperExit.CannotSecure;
+                return ExitCodes.ScheduleFailed;
             }
             string error;
             if (!WriteAtomically(CurrentPath(store), version, out error))
             {
                 log.Write("publish-current-failed", new Dictionary<string, object>
-                { { "error", error } }); RetireApply(store, log); return HelperExit.CannotSecure;
+                { { "error", error } }); RetireApply(store, log); return ExitCodes.ScheduleFailed;
             }
             string text = ApplyMagic + "\nversion=" + version + "\nprotocol=2\nhelper=1.0.2\n";
             if (!WriteAtomically(ApplyPath(store), text, out error))
             {
                 log.Write("publish-apply-failed", new Dictionary<string, object>
-                { { "error", error } }); RetireApply(store, log); return HelperExit.CannotSecure;
+                { { "error", error } }); RetireApply(store, log); return ExitCodes.ScheduleFailed;
             }
             log.Write("markers-published", new Dictionary<string, object>
             { { "marker", version } });
-            return HelperExit.Done;
+            return ExitCodes.Ok;
         }
 
         /// <summary>
@@ -189,16 +189,16 @@ namespace Evlera.Helper
             string apply = ApplyPath(store);
             try
             {
-                if (Fs.Probe(apply) != Presence.Absent) System.IO.File.Delete(apply);
+                if (Fs.Probe(apply) != Fs.Presence.Absent) System.IO.File.Delete(apply);
             }
             catch (Exception exc)
             {
                 log.Write("apply-marker-not-removed", new Dictionary<string, object>
                 { { "error", exc.Message } });
             }
-            bool gone = Fs.Probe(apply) == Presence.Absent;
+            bool gone = Fs.Probe(apply) == Fs.Presence.Absent;
             log.Write(gone ? "apply-marker-withdrawn" : "apply-marker-still-there", null);
-            return gone ? HelperExit.Done : HelperExit.CannotSecure;
+            return gone ? ExitCodes.Ok : ExitCodes.ScheduleFailed;
         }
 
         #region Privilege and security descriptors
@@ -300,7 +300,7 @@ namespace Evlera.Helper
                 c.Failed++;
                 return false;
             }
-            if (Fs.Probe(p) == Presence.Absent) return false;
+            if (Fs.Probe(p) == Fs.Presence.Absent) return false;
 
             using (SafeFileHandle hd = OpenPinned(p, own))
             {
@@ -406,7 +406,7 @@ namespace Evlera.Helper
         public static bool PlaceIsSound(Store store, List<SafeFileHandle> pins, out string why)
         {
             why = "";
-            if (Fs.Probe(store.Root) != Presence.Present)
+            if (Fs.Probe(store.Root) != Fs.Presence.Present)
             {
                 why = "the store is not there";
                 return false;
@@ -434,7 +434,7 @@ namespace Evlera.Helper
                     { "reason", why }, { "set", c.Set }, { "skipped", c.Skipped },
                     { "failed", c.Failed }
                 });
-                return HelperExit.CannotSecure;
+                return ExitCodes.ScheduleFailed;
             };
 
             Enable("SeTakeOwnershipPrivilege");
@@ -461,7 +461,7 @@ namespace Evlera.Helper
                 // folder could only ever be handed to the administrators.
                 try
                 {
-                    if (Fs.Probe(parent) == Presence.Absent)
+                    if (Fs.Probe(parent) == Fs.Presence.Absent)
                         Directory.CreateDirectory(parent);
                 }
                 catch (Exception e)
@@ -477,7 +477,7 @@ namespace Evlera.Helper
 
                     try
                     {
-                        if (Fs.Probe(store.Root) == Presence.Absent)
+                        if (Fs.Probe(store.Root) == Fs.Presence.Absent)
                             Directory.CreateDirectory(store.Root);
                     }
                     catch (Exception e)
@@ -547,7 +547,7 @@ namespace Evlera.Helper
                 { "note", "the folders were read back; what is inside them is verified "
                     + "by --register-tasks" }
             });
-            return HelperExit.Done;
+            return ExitCodes.Ok;
         }
 
         /// <summary>
@@ -569,66 +569,66 @@ namespace Evlera.Helper
                 || versionDir.Any(ch => !((ch >= 'a' && ch <= 'z') || (ch >= 'A' && ch <= 'Z')
                     || (ch >= '0' && ch <= '9') || ch == '.' || ch == '-'))
                 || versionDir.EndsWith(".", StringComparison.Ordinal))
-                return refuse("not a version folder name", HelperExit.Usage);
+                return refuse("not a version folder name", ExitCodes.BadArgument);
 
             // Refuses broken access control or a rewritten boundary, rather than
             // leaving staging to place the file wherever they point.
             string reason;
             if (!Gate.StoreIsTrusted(store, out reason))
-                return refuse(reason, HelperExit.UnexpectedStore);
+                return refuse(reason, ExitCodes.StoreNotTrusted);
 
             // The runtime folder's own rights, read afresh rather than trusted
             // from the gate's reading one step earlier.
             foreach (string bad in AclCheck.InspectOne(store.RuntimeDir))
-                return refuse(bad, HelperExit.UnexpectedStore);
+                return refuse(bad, ExitCodes.StoreNotTrusted);
 
             string exe;
             try { exe = Process.GetCurrentProcess().MainModule.FileName; }
             catch (Exception e)
             {
-                return refuse("own path unknown: " + e.Message, HelperExit.CannotSecure);
+                return refuse("own path unknown: " + e.Message, ExitCodes.ScheduleFailed);
             }
             string dir = System.IO.Path.Combine(store.RuntimeDir, versionDir);
             string dest = System.IO.Path.Combine(dir, "Evlera.Helper.exe");
             try
             {
-                if (Fs.Probe(dir) == Presence.Absent) Directory.CreateDirectory(dir);
+                if (Fs.Probe(dir) == Fs.Presence.Absent) Directory.CreateDirectory(dir);
                 using (SafeFileHandle hd = OpenPinned(dir))
                 {
                     if (hd.IsInvalid)
-                        return refuse("the version folder cannot be opened", HelperExit.CannotSecure);
+                        return refuse("the version folder cannot be opened", ExitCodes.ScheduleFailed);
                     Paths.Native.BY_HANDLE_FILE_INFORMATION info;
                     if (!Paths.Native.GetFileInformationByHandle(hd.DangerousGetHandle(), out info)
                         || (info.FileAttributes & 0x10u /*DIRECTORY*/) == 0
                         || (info.FileAttributes & 0x400u /*REPARSE_POINT*/) != 0)
                         return refuse("the version folder is a link, or not a folder",
-                            HelperExit.UnexpectedStore);
+                            ExitCodes.StoreNotTrusted);
                     string real = Paths.FinalPathOfHandle(hd.DangerousGetHandle());
                     if (real == null || Paths.NormalizeForCompare(real)
                         != Paths.NormalizeForCompare(dir))
                         return refuse("the version folder is not where its name says",
-                            HelperExit.UnexpectedStore);
+                            ExitCodes.StoreNotTrusted);
 
                     // What was opened has to carry the store's rights, so that a
                     // pre-existing folder of the right name is not trusted.
                     List<string> rules = AclCheck.InspectOne(dir);
                     if (rules.Count != 0)
-                        return refuse(rules[0], HelperExit.UnexpectedStore);
+                        return refuse(rules[0], ExitCodes.StoreNotTrusted);
 
                     // What would be left at the destination is judged by what it
                     // is, not by what its name says.
                     string expected = Store.Sha256Of(exe);
-                    Presence state = Fs.Probe(dest);
-                    if (state == Presence.Unknown)
+                    Fs.Presence state = Fs.Probe(dest);
+                    if (state == Fs.Presence.Unknown)
                         return refuse("the destination could not be examined",
-                            HelperExit.CannotSecure);
-                    if (state == Presence.Present)
+                            ExitCodes.ScheduleFailed);
+                    if (state == Fs.Presence.Present)
                     {
                         // A folder or a link at the destination is refused.
                         if ((File.GetAttributes(dest)
                                 & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0)
                             return refuse("the destination is not an ordinary file",
-                                HelperExit.UnexpectedStore);
+                                ExitCodes.StoreNotTrusted);
                         // A destination that has gained a second name is
                         // refused outright.
                         using (FileStream held = new FileStream(dest, FileMode.Open,
@@ -640,26 +640,26 @@ namespace Evlera.Helper
                                     held.SafeFileHandle.DangerousGetHandle(), out dinfo)
                                 || dinfo.NumberOfLinks != 1)
                                 return refuse("the destination has more than one name",
-                                    HelperExit.UnexpectedStore);
+                                    ExitCodes.StoreNotTrusted);
                         }
                         // The destination has to be owned as the store's own
                         // files are.
                         string who;
-                        if (Store.CheckOwner(dest, out who) != Verdict.Ok)
+                        if (Store.CheckOwner(dest, out who) != Store.OwnerVerdict.Trusted)
                             return refuse("the destination: " + who,
-                                HelperExit.UnexpectedStore);
+                                ExitCodes.StoreNotTrusted);
                         // And carry the store's rights.
                         List<string> fileRules = AclCheck.InspectOne(dest);
                         if (fileRules.Count != 0)
                             return refuse("the destination: " + fileRules[0],
-                                HelperExit.UnexpectedStore);
+                                ExitCodes.StoreNotTrusted);
                         // Already the file this version would place: nothing is
                         // written again.
                         if (expected.Length != 0 && Store.Sha256Of(dest) == expected)
                         {
                             log.Write("helper-already-staged", new Dictionary<string, object>
                             { { "folder", versionDir } });
-                            return HelperExit.Done;
+                            return ExitCodes.Ok;
                         }
                     }
                     // Replaced rather than deleted first: a moment with no file
@@ -669,13 +669,13 @@ namespace Evlera.Helper
                     {
                         File.Copy(exe, staged, false);
                         if (expected.Length == 0 || Store.Sha256Of(staged) != expected)
-                            return refuse("the copy does not match the source", HelperExit.CannotSecure);
-                        if (state == Presence.Present) File.Replace(staged, dest, null);
+                            return refuse("the copy does not match the source", ExitCodes.ScheduleFailed);
+                        if (state == Fs.Presence.Present) File.Replace(staged, dest, null);
                         else File.Move(staged, dest);
                     }
                     finally
                     {
-                        try { if (Fs.Probe(staged) != Presence.Absent) File.Delete(staged); }
+                        try { if (Fs.Probe(staged) != Fs.Presence.Absent) File.Delete(staged); }
                         catch (Exception) { }
                     }
                     // The placed file is checked by handle and given the store's
@@ -691,32 +691,32 @@ namespace Evlera.Helper
                             || !SetDacl(h.DangerousGetHandle(), Sddl(false, false, false), false);
                         if (bad)
                             return refuse("the staged helper's permissions could not be set",
-                                HelperExit.CannotSecure);
+                                ExitCodes.ScheduleFailed);
                     }
                     List<string> rules2 = AclCheck.InspectOne(dest);
                     if (rules2.Count != 0)
                         return refuse("the staged helper: " + rules2[0],
-                            HelperExit.UnexpectedStore);
+                            ExitCodes.StoreNotTrusted);
                     string staged2Owner;
-                    if (Store.CheckOwner(dest, out staged2Owner) != Verdict.Ok)
+                    if (Store.CheckOwner(dest, out staged2Owner) != Store.OwnerVerdict.Trusted)
                         return refuse("the staged helper: " + staged2Owner,
-                            HelperExit.UnexpectedStore);
+                            ExitCodes.StoreNotTrusted);
                     if (Store.Sha256Of(dest) != expected)
                         return refuse("the staged helper does not match the source",
-                            HelperExit.CannotSecure);
+                            ExitCodes.ScheduleFailed);
                 }
             }
             catch (IOException e)
             {
-                return refuse("in use or not writable: " + e.Message, HelperExit.InUse);
+                return refuse("in use or not writable: " + e.Message, ExitCodes.Busy);
             }
             catch (Exception e)
             {
-                return refuse(e.Message, HelperExit.CannotSecure);
+                return refuse(e.Message, ExitCodes.ScheduleFailed);
             }
             log.Write("helper-staged", new Dictionary<string, object>
             { { "folder", versionDir } });
-            return HelperExit.Done;
+            return ExitCodes.Ok;
         }
 
         /// <summary>
@@ -728,7 +728,7 @@ namespace Evlera.Helper
             foreach (TaskSpec spec in Schedule.Specs)
             {
                 TaskInfo info = Tasks.Query(spec.Name);
-                if (info.State != Presence.Absent)
+                if (info.State != Fs.Presence.Absent)
                 {
                     // Unable to answer is the same as present: a service that
                     // does not answer must never lead to "delete".
@@ -738,7 +738,7 @@ namespace Evlera.Helper
                     return 4;
                 }
             }
-            return HelperExit.Done;
+            return ExitCodes.Ok;
         }
 
         /// <summary>
@@ -756,7 +756,7 @@ namespace Evlera.Helper
             }
             log.Write(ok ? "store-trusted" : "store-not-trusted",
                 new Dictionary<string, object> { { "reason", reason } });
-            return ok ? HelperExit.Done : HelperExit.UnexpectedStore;
+            return ok ? ExitCodes.Ok : ExitCodes.StoreNotTrusted;
         }
 
         /// <summary>
@@ -788,7 +788,7 @@ namespace Evlera.Helper
                     // process being gone, so it is reported as in use.
                     log.Write("process-list-unreadable", new Dictionary<string, object>
                     { { "error", exc.Message } });
-                    return HelperExit.InUse;
+                    return ExitCodes.Busy;
                 }
                 foreach (Process p in processes)
                 {
@@ -835,14 +835,14 @@ namespace Evlera.Helper
                 if (running.Count == 0 && unexamined == 0)
                 {
                     log.Write("no-other-helper-running", null);
-                    return HelperExit.Done;
+                    return ExitCodes.Ok;
                 }
                 if (DateTime.UtcNow >= deadline)
                 {
                     log.Write("other-helpers-still-running", new Dictionary<string, object>
                     { { "count", running.Count }, { "notExamined", unexamined },
                       { "waitedMs", waitMs } });
-                    return HelperExit.InUse;
+                    return ExitCodes.Busy;
                 }
                 Thread.Sleep(200);
             }

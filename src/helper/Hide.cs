@@ -57,7 +57,7 @@ namespace Evlera.Helper
                 JobRecord job;
                 Store.LoadedJob loaded = store.ReadJobLoaded(jobId);
                 job = loaded == null ? null : loaded.Record;
-                if (job == null && Fs.Probe(store.JobFilePath(jobId)) != Presence.Absent)
+                if (job == null && Fs.Probe(store.JobFilePath(jobId)) != Fs.Presence.Absent)
                 {
                     // Present but not readable (locked, changing, half-written):
                     // NEVER treat as "no record" - that would overwrite a record
@@ -478,8 +478,8 @@ namespace Evlera.Helper
                 {
                     // An absent record is settled; a present-but-unreadable
                     // one is NOT.
-                    Presence p = Fs.Probe(store.JobFilePath(jobId));
-                    if (p == Presence.Absent) return true;
+                    Fs.Presence p = Fs.Probe(store.JobFilePath(jobId));
+                    if (p == Fs.Presence.Absent) return true;
                     log.Write("settle-record-unreadable",
                         new Dictionary<string, object>
                         { { "jobId", jobId }, { "presence", p.ToString() } });
@@ -525,9 +525,9 @@ namespace Evlera.Helper
             string[] files;
             try
             {
-                Presence jp = Fs.Probe(store.JobsDir);
-                if (jp == Presence.Absent) return null;
-                if (jp != Presence.Present)
+                Fs.Presence jp = Fs.Probe(store.JobsDir);
+                if (jp == Fs.Presence.Absent) return null;
+                if (jp != Fs.Presence.Present)
                     throw new IOException("the jobs folder could not be looked at");
                 files = Directory.GetFiles(store.JobsDir, "*.json");
             }
@@ -552,7 +552,7 @@ namespace Evlera.Helper
                     // that its shortcuts are free. Present-but-unreadable =
                     // unknown = stop; absent (deleted between list and open)
                     // is genuinely nothing to check.
-                    if (Fs.Probe(file) != Presence.Absent)
+                    if (Fs.Probe(file) != Fs.Presence.Absent)
                     {
                         unknown = true;
                         log.Write("hold-check-unknown",

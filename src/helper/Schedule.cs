@@ -126,7 +126,7 @@ namespace Evlera.Helper
             {
                 string name = spec.Name;
                 TaskInfo info = Tasks.Query(name);
-                if (info.State == Presence.Absent)
+                if (info.State == Fs.Presence.Absent)
                 {
                     log.Write("task-already-absent", new Dictionary<string, object> { { "task", name } });
                     continue;
@@ -134,7 +134,7 @@ namespace Evlera.Helper
                 string output;
                 int exit = Tasks.Delete(name, out output) ? 0 : 1;
                 TaskInfo after = Tasks.Query(name);
-                bool gone = after.State == Presence.Absent;
+                bool gone = after.State == Fs.Presence.Absent;
                 log.Write(gone ? "task-removed" : "task-not-removed", new Dictionary<string, object>
                 {
                     { "task", name },

@@ -393,7 +393,7 @@ namespace Evlera.Helper
             try
             {
                 string path = CursorPath(store);
-                if (Fs.Probe(path) != Presence.Present) return "";
+                if (Fs.Probe(path) != Fs.Presence.Present) return "";
                 string v = File.ReadAllText(path).Trim();
                 // Must be a bare entry name, not a path.
                 if (v.Length == 0 || v.Length > 260 || v.IndexOfAny(new char[] { '\\', '/', ':' }) >= 0) return "";
@@ -413,7 +413,7 @@ namespace Evlera.Helper
                 string path = CursorPath(store);
                 if (name.Length == 0)
                 {
-                    if (Fs.Probe(path) != Presence.Absent) File.Delete(path);
+                    if (Fs.Probe(path) != Fs.Presence.Absent) File.Delete(path);
                 }
                 else
                 {
@@ -435,9 +435,9 @@ namespace Evlera.Helper
             Dictionary<string, string> waitingHideJobs, bool moreInQueue, out string detail)
         {
             detail = "";
-            Presence presence = Fs.Probe(store.JobFilePath(jobId));
-            if (presence == Presence.Present) return false;
-            if (presence == Presence.Unknown)
+            Fs.Presence presence = Fs.Probe(store.JobFilePath(jobId));
+            if (presence == Fs.Presence.Present) return false;
+            if (presence == Fs.Presence.Unknown)
             {
                 detail = "the job record could not be looked up";
                 return true;

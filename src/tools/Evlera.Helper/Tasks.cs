@@ -13,7 +13,7 @@ namespace Evlera.Helper
     {
         public bool Enabled;
         public bool HasNextRun;
-        public Presence State = Presence.Unknown;
+        public Fs.Presence State = Fs.Presence.Unknown;
         public string Error = "";
         public string Xml = "";
         public string Sddl = "";
@@ -132,7 +132,7 @@ namespace Evlera.Helper
                     int code = HResultOf(e);
                     if (code == HR_FILE_NOT_FOUND || code == HR_PATH_NOT_FOUND)
                     {
-                        info.State = Presence.Absent;
+                        info.State = Fs.Presence.Absent;
                         return info;
                     }
                     info.Error = "lookup failed (0x" + code.ToString("X8", CultureInfo.InvariantCulture) + ")";
@@ -147,12 +147,12 @@ namespace Evlera.Helper
                     info.HasNextRun = next.Year > 2000;
                 }
                 catch { info.HasNextRun = false; }
-                info.State = Presence.Present;
+                info.State = Fs.Presence.Present;
                 return info;
             }
             catch (Exception e)
             {
-                info.State = Presence.Unknown;
+                info.State = Fs.Presence.Unknown;
                 info.Error = "could not be read (0x" + HResultOf(e).ToString("X8", CultureInfo.InvariantCulture) + ")";
                 return info;
             }
@@ -172,9 +172,9 @@ namespace Evlera.Helper
         public static List<string> Verify(TaskInfo info, TaskSpec spec, string exe)
         {
             var problems = new List<string>();
-            if (info.State != Presence.Present)
+            if (info.State != Fs.Presence.Present)
             {
-                problems.Add(info.State == Presence.Absent ? "not registered" : "cannot be examined: " + info.Error);
+                problems.Add(info.State == Fs.Presence.Absent ? "not registered" : "cannot be examined: " + info.Error);
                 return problems;
             }
             if (!info.Enabled) problems.Add("disabled");

@@ -304,12 +304,12 @@ namespace Evlera.Helper
                 // harmless. Owner ACL AND the content seal.
                 string ownerReason;
                 byte[] macKey;
-                string sealReason;
+                string sealReason = null;
                 if (!Store.IsTrustedOwner(loaded.Path, out ownerReason) ||
                     !Seal.Verify(store, loaded.Content, out macKey, out sealReason))
                 {
                     log.Write("cancel-deadline-untrusted", new Dictionary<string, object>
-                        { { "jobId", jobId }, { "reason", ownerReason ?? sealReason } });
+                        { { "jobId", jobId }, { "reason", sealReason ?? ownerReason } });
                     return 4;
                 }
 
@@ -401,7 +401,7 @@ namespace Evlera.Helper
                 return true;
             }
             var now = Fs.Probe(it.OriginalPath);
-            if (now == Presence.Absent) {
+            if (now == Fs.Presence.Absent) {
                 it.ItemState = "restored";
                 store.SaveJob(job);
                 log.Write("attribute-file-gone", new Dictionary<string, object>
@@ -410,14 +410,14 @@ namespace Evlera.Helper
             }
 
             // Not through a link, not through anything that moved, and not onto a directory.
-            var held = now == Presence.File
+            var held = now == Fs.Presence.Present
                 ? PathGuard.OpenVerified(it.OriginalPath, roots, out _, requireFile: true) : null;
             using (held)
             {
                 if (held == null) {
                     it.ItemState = "held"; store.SaveJob(job);
                     log.Write("held-attribute-unverified", new Dictionary<string, object>
-                        { { "jobId", job.JobId }, { "reason", now == Presence.File
+                        { { "jobId", job.JobId }, { "reason", now == Fs.Presence.Present
                             ? "the path did not pass the checks" : "could not be looked up" } });
                     return false;
                 }
