@@ -77,6 +77,24 @@ namespace Evlera.Helper.Tests
         }
 
         [Fact]
+        public void IntakePruneDropsOnlyExpiredDoneRecords()
+        {
+            using (TempStore t = new TempStore())
+            {
+                string accepted = "1b4e28ba-2fa1-11d2-883f-0016d3cca427";
+                Assert.True(Intake.Write(t.Store, new IntakeRecord { ReqId = ReqId, Phase = "done", Outcome = 0 }, t.Log));
+                Assert.True(Intake.Write(t.Store, new IntakeRecord { ReqId = accepted, Phase = "accepted" }, t.Log));
+                foreach (string p in Directory.GetFiles(t.Store.IntakeDir))
+                    File.SetLastWriteTimeUtc(p, DateTime.UtcNow - Limits.IntakeLifetime - TimeSpan.FromDays(1));
+
+                Intake.Prune(t.Store, t.Log);
+
+                Assert.False(File.Exists(Path.Combine(t.Store.IntakeDir, ReqId + ".json")));
+                Assert.True(File.Exists(Path.Combine(t.Store.IntakeDir, accepted + ".json")));
+            }
+        }
+
+        [Fact]
         public void OutcomesAreNamed()
         {
             Assert.Equal("busy", Results.NameOf(ExitCodes.Busy));
