@@ -32,6 +32,14 @@ namespace Evlera.Helper.Tests
         }
 
         [Fact]
+        public void AFirstRunLaysOutTheStoreWhoseRootIsNotThereYet()
+        {
+            string parent = Path.Combine(Path.GetTempPath(), "evlera-test-" + Guid.NewGuid().ToString("N"));
+            try { Assert.True(Directory.Exists(new Store(Path.Combine(parent, "Evlera")).IntakeDir)); }
+            finally { Directory.Delete(parent, true); }
+        }
+
+        [Fact]
         public void APublishedResultReadsBack()
         {
             using (TempStore t = new TempStore())

@@ -32,7 +32,7 @@ namespace Evlera.Helper
 
         public void EnsureLayout()
         {
-            RefuseIfLink(Root);
+            EnsureDir(Root);
             EnsureDir(JobsDir);
             EnsureDir(RequestsDir);
             EnsureDir(BackupsDir);
