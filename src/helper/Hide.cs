@@ -602,7 +602,8 @@ namespace Evlera.Helper
         /// <summary>
         /// Two approved requests are the same only if they name the same
         /// owner, the same plan schema, the same method and restore time,
-        /// and the same items as compared normalized absolute paths.
+        /// and recorded items that the request names, as compared
+        /// normalized absolute paths.
         /// </summary>
         private static bool SameApproval(JobRecord job, RequestBody req,
             string ownerSid, out string why)
@@ -631,10 +632,10 @@ namespace Evlera.Helper
                 .Select(i => Paths.NormalizeForCompare(i.ApprovedPath))
                 .OrderBy(s => s, StringComparer.Ordinal)
                 .ToList();
-            if (a.Count != b.Count)
-            { why = "items-mismatch"; return false; }
-            for (int i = 0; i < a.Count; i++)
-                if (a[i] != b[i])
+            // NewRecord leaves a refused item out, so each recorded item
+            // must be one the request names, not every one it names.
+            foreach (string item in b)
+                if (!a.Remove(item))
                 { why = "items-mismatch"; return false; }
 
             why = "";
