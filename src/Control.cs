@@ -19,9 +19,9 @@ namespace Evlera.Helper
             {
                 string f = System.IO.Path.Combine(store.JobsDir, jobId + ".json");
                 Fs.Presence rp = Fs.Probe(f);
-                if (rp == Fs.Presence.Present) { detail = "the job record cannot be read"; return 7; }
-                if (rp == Fs.Presence.Unknown) { detail = "the job record could not be looked up"; return 9; }
-                detail = "no such job"; return 3;
+                if (rp == Fs.Presence.Present) { detail = "the job record cannot be read"; return ExitCodes.Partial; }
+                if (rp == Fs.Presence.Unknown) { detail = "the job record could not be looked up"; return ExitCodes.Busy; }
+                detail = "no such job"; return ExitCodes.NoRequest;
             }
 
             string owner, unseal;
@@ -30,19 +30,19 @@ namespace Evlera.Helper
                 || found.Record.JobId != jobId || found.Record.RequesterSid != requesterSid) {
                 log.Write("control-job-refused", new Dictionary<string, object> { { "reqId", reqId }, { "jobId", jobId }, { "reason", "job identity or authenticity does not match the request" } });
                 detail = "the job is not this requester's, or is not authentic";
-                return 4;
+                return ExitCodes.Refused;
             }
 
             int torun = action == "restore" ? Restore.Run(store, 3, log, true, jobId, requesterSid)
                                             : Restore.CancelDeadline(store, jobId, requesterSid, log);
-            if (action == "restore" && torun == 7)
+            if (action == "restore" && torun == ExitCodes.Partial)
             {
                 int why;
                 using (Store.LockHandle held = store.TryLock(jobId, out why))
-                    if (held == null && why == 32) { detail = "another helper is working on this job"; return 9; }
+                    if (held == null && why == 32) { detail = "another helper is working on this job"; return ExitCodes.Busy; }
                 detail = "not every shortcut could be put back";
             }
-            else if (torun == 9) detail = "another helper is working on this job";
+            else if (torun == ExitCodes.Busy) detail = "another helper is working on this job";
             return torun;
         }
     }

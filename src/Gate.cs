@@ -221,12 +221,12 @@ namespace Evlera.Helper
 
         public static Gate EnterShared(Store store, Log log, out int exitCode)
         {
-            exitCode = 0;
+            exitCode = ExitCodes.Ok;
             SafeFileHandle h = CreateFileW(LockPath(store), GENERIC_READ, FILE_SHARE_READ, IntPtr.Zero, OPEN_ALWAYS, FILE_ATTRIBUTE_NORMAL, IntPtr.Zero);
             if (h.IsInvalid)
             {
                 int error = Marshal.GetLastWin32Error();
-                exitCode = error == ERROR_SHARING_VIOLATION ? 10 : 6;
+                exitCode = error == ERROR_SHARING_VIOLATION ? ExitCodes.GateClosed : ExitCodes.ScheduleFailed;
                 log.Write(error == ERROR_SHARING_VIOLATION ? "gate-held" : "gate-unavailable", new Dictionary<string, object> { { "error", error } });
                 return null;
             }
@@ -234,7 +234,7 @@ namespace Evlera.Helper
             if (IsClosed(store, log, out why))
             {
                 h.Dispose();
-                exitCode = 10;
+                exitCode = ExitCodes.GateClosed;
                 log.Write("gate-closed", new Dictionary<string, object> { { "reason", why }, { "note", "processing is stopped; nothing was done" } });
                 return null;
             }
@@ -313,13 +313,13 @@ namespace Evlera.Helper
             if (!StartTimeOf(ownerPid, out ownerStart))
             {
                 log.Write("gate-close-bad-owner", new Dictionary<string, object> { { "pid", ownerPid } });
-                return 2;
+                return ExitCodes.BadArgument;
             }
             string why;
             if (!StoreIsTrusted(store, out why))
             {
                 log.Write("gate-store-not-trusted", new Dictionary<string, object> { { "reason", why } });
-                return 11;
+                return ExitCodes.StoreNotTrusted;
             }
 
             DateTime deadline = DateTime.UtcNow.AddMilliseconds(waitMs);
@@ -332,7 +332,7 @@ namespace Evlera.Helper
                 if (error != ERROR_SHARING_VIOLATION || DateTime.UtcNow >= deadline)
                 {
                     log.Write("gate-close-in-progress", new Dictionary<string, object> { { "error", error }, { "note", "another close is running; nothing was changed" } });
-                    return error != ERROR_SHARING_VIOLATION ? 6 : 9;
+                    return error != ERROR_SHARING_VIOLATION ? ExitCodes.ScheduleFailed : ExitCodes.Busy;
                 }
                 Thread.Sleep(50);
             }
@@ -348,13 +348,13 @@ namespace Evlera.Helper
             bool wroteMarker = false;
             using (SafeFileHandle markerLock = TakeMarkerLock(store))
             {
-                if (markerLock == null) return 6;
+                if (markerLock == null) return ExitCodes.ScheduleFailed;
                 string raw;
                 Fs.Presence presence = ReadMarker(store, out raw);
                 if (presence == Fs.Presence.Unknown)
                 {
                     log.Write("gate-close-failed", new Dictionary<string, object> { { "reason", "the existing marker could not be examined" } });
-                    return 6;
+                    return ExitCodes.ScheduleFailed;
                 }
                 Marker existing = presence == Fs.Presence.Present ? Parse(raw) : null;
                 if (existing != null && existing.Pid == ownerPid && existing.StartedAt == ownerStart)
@@ -366,7 +366,7 @@ namespace Evlera.Helper
                     if (existing != null && LifeOf(existing.Pid, existing.StartedAt) != Life.Dead)
                     {
                         log.Write("gate-close-refused", new Dictionary<string, object> { { "heldByPid", existing.Pid }, { "note", "another install or uninstall holds the gate; its marker was left alone" } });
-                        return 9;
+                        return ExitCodes.Busy;
                     }
                     Marker mine = new Marker { Pid = ownerPid, StartedAt = ownerStart };
                     mine.Token = Guid.NewGuid().ToString("N");
@@ -378,7 +378,7 @@ namespace Evlera.Helper
                     catch (Exception e)
                     {
                         log.Write("gate-close-failed", new Dictionary<string, object> { { "error", e.Message } });
-                        return 6;
+                        return ExitCodes.ScheduleFailed;
                     }
                     wroteMarker = true;
                 }
@@ -391,7 +391,7 @@ namespace Evlera.Helper
                 {
                     if (wroteMarker) RemoveIfStill(store, written);
                     log.Write("gate-close-timeout", new Dictionary<string, object> { { "error", error }, { "waitedMs", waitMs }, { "markerRemoved", wroteMarker }, { "note", "work was still running" } });
-                    return error == ERROR_SHARING_VIOLATION ? 9 : 6;
+                    return error == ERROR_SHARING_VIOLATION ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                 }
                 using (SafeFileHandle markerLock = TakeMarkerLock(store))
                 {
@@ -399,12 +399,12 @@ namespace Evlera.Helper
                     if (markerLock == null || ReadMarker(store, out current) != Fs.Presence.Present || !string.Equals(current, written, StringComparison.Ordinal))
                     {
                         log.Write("gate-close-lost", new Dictionary<string, object> { { "note", "the marker is no longer the one this call wrote; not reporting closed" } });
-                        return 6;
+                        return ExitCodes.ScheduleFailed;
                     }
                 }
             }
             log.Write("gate-closed-idle", new Dictionary<string, object> { { "ownerPid", ownerPid }, { "note", "no run is in progress and none will start while the owner runs" } });
-            return 0;
+            return ExitCodes.Ok;
         }
 
         private static void RemoveIfStill(Store store, string expected)
@@ -427,22 +427,22 @@ namespace Evlera.Helper
             if (!StoreIsTrusted(store, out why))
             {
                 log.Write("gate-store-not-trusted", new Dictionary<string, object> { { "reason", why } });
-                return 11;
+                return ExitCodes.StoreNotTrusted;
             }
             using (SafeFileHandle markerLock = TakeMarkerLock(store))
             {
-                if (markerLock == null) return 6;
+                if (markerLock == null) return ExitCodes.ScheduleFailed;
                 string raw;
                 Fs.Presence presence = ReadMarker(store, out raw);
                 if (presence == Fs.Presence.Absent)
                 {
                     log.Write("gate-opened", null);
-                    return 0;
+                    return ExitCodes.Ok;
                 }
                 if (presence == Fs.Presence.Unknown)
                 {
                     log.Write("gate-open-failed", new Dictionary<string, object> { { "reason", "the marker could not be examined" } });
-                    return 6;
+                    return ExitCodes.ScheduleFailed;
                 }
                 Marker marker = Parse(raw);
                 long ownerStart;
@@ -450,7 +450,7 @@ namespace Evlera.Helper
                 if (marker != null && !isOwner && LifeOf(marker.Pid, marker.StartedAt) != Life.Dead)
                 {
                     log.Write("gate-open-refused", new Dictionary<string, object> { { "heldByPid", marker.Pid }, { "note", "closed by a different running process; left closed" } });
-                    return 4;
+                    return ExitCodes.Refused;
                 }
                 try
                 {
@@ -462,7 +462,7 @@ namespace Evlera.Helper
                 }
                 bool opened = Fs.Probe(MarkerPath(store)) == Fs.Presence.Absent;
                 log.Write(opened ? "gate-opened" : "gate-still-closed", null);
-                return opened ? 0 : 6;
+                return opened ? ExitCodes.Ok : ExitCodes.ScheduleFailed;
             }
         }
 

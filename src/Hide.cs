@@ -41,7 +41,7 @@ namespace Evlera.Helper
                         { { "jobId", jobId }, { "error", dummyExit },
                           { "note", "another helper holds this job" } });
                         detail = "another helper is working on this job";
-                        return 9;   // temporary - the other helper finishes first
+                        return ExitCodes.Busy;   // temporary - the other helper finishes first
                     }
                     string why = dummyExit == 5
                         ? "cannot reach the protected store - run this elevated"
@@ -50,7 +50,7 @@ namespace Evlera.Helper
                     log.Write("lock-unavailable", new Dictionary<string, object>
                     { { "jobId", jobId }, { "error", dummyExit }, { "note", why } });
                     detail = why;
-                    return 6;   // temporary
+                    return ExitCodes.ScheduleFailed;   // temporary
                 }
                 log.Write("lock-taken", new Dictionary<string, object> { { "jobId", jobId } });
 
@@ -66,7 +66,7 @@ namespace Evlera.Helper
                     log.Write("job-record-unreadable", new Dictionary<string, object>
                     { { "jobId", jobId }, { "note", "not replaced; tried again later" } });
                     detail = "the job record could not be read";
-                    return 9;   // temporary
+                    return ExitCodes.Busy;   // temporary
                 }
 
                 if (job != null)
@@ -85,7 +85,7 @@ namespace Evlera.Helper
                             { "note", "existing record not written by the helper; nothing changed" }
                         });
                         detail = "existing record is not the helper's";
-                        return 4;
+                        return ExitCodes.Refused;
                     }
                     // …and its CONTENTS must be provably ours.
                     {
@@ -101,7 +101,7 @@ namespace Evlera.Helper
                                 { "note", "existing record's contents not authenticated; nothing changed" }
                             });
                             detail = "existing record is not authenticated";
-                            return 4;
+                            return ExitCodes.Refused;
                         }
                     }
                     // Re-entry must come from the SAME approved request.
@@ -111,7 +111,7 @@ namespace Evlera.Helper
                         log.Write("reentry-refused", new Dictionary<string, object>
                         { { "jobId", jobId }, { "reason", mismatch } });
                         detail = "a different request already used this id (" + mismatch + ")";
-                        return 4;
+                        return ExitCodes.Refused;
                     }
 
                     if (job.State == "hidden" || job.State == "restored")
@@ -119,7 +119,7 @@ namespace Evlera.Helper
                         log.Write("already-done", new Dictionary<string, object>
                         { { "jobId", jobId }, { "state", job.State } });
                         detail = job.State == "hidden" ? "already-hidden" : "already-restored";
-                        return 0;
+                        return ExitCodes.Ok;
                     }
                     // Resuming must respect the same rule as starting: the job
                     // cannot be reserved on top of another job's hidden shortcut.
@@ -128,14 +128,14 @@ namespace Evlera.Helper
                         if (jobCreation == null)
                         {
                             detail = "another hide is being recorded";
-                            return cjErr == 32 ? 9 : 6;
+                            return cjErr == 32 ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                         }
                         string heldBy = HeldElsewhere(store, jobId, job, log,
                             out string heldPath, out bool cjUnknown);
                         if (cjUnknown)
                         {
                             detail = "a job record could not be read";
-                            return 9;   // temporary: try again later
+                            return ExitCodes.Busy;   // temporary: try again later
                         }
                         if (heldBy != null)
                         {
@@ -147,7 +147,7 @@ namespace Evlera.Helper
                             });
                             detail = "already hidden by another job: "
                                 + Path.GetFileName(heldPath);
-                            return 5;
+                            return ExitCodes.BadRequest;
                         }
                         if (!InProgress(job.State))
                         {
@@ -156,7 +156,7 @@ namespace Evlera.Helper
                             if (!store.SaveJob(job, store.SealLog))
                             {
                                 detail = "the job record could not be written";
-                                return 4;
+                                return ExitCodes.Refused;
                             }
                             log.Write("resume-reserved", new Dictionary<string, object>
                             { { "jobId", jobId }, { "was", wasState } });
@@ -179,14 +179,14 @@ namespace Evlera.Helper
                         log.Write("hide-refused-item", new Dictionary<string, object>
                         { { "jobId", jobId }, { "reason", firstRefusal } });
                         detail = firstRefusal;
-                        return 5;       // nothing changed: permanent
+                        return ExitCodes.BadRequest;       // nothing changed: permanent
                     }
                     if (job.Items.Count == 0)
                     {
                         log.Write("nothing-to-hide", new Dictionary<string, object>
                         { { "jobId", jobId } });
                         detail = firstRefusal.Length > 0 ? firstRefusal : "nothing to hide";
-                        return 5;
+                        return ExitCodes.BadRequest;
                     }
                     // A job that can never fit one run must not create a record
                     // and back up a little before giving up forever.
@@ -195,14 +195,14 @@ namespace Evlera.Helper
                         log.Write("hide-refused-too-large", new Dictionary<string, object>
                         { { "jobId", jobId }, { "bytes", totalBytes } });
                         detail = "the shortcuts are too large in total";
-                        return 5;       // permanent: nothing changed
+                        return ExitCodes.BadRequest;       // permanent: nothing changed
                     }
                     // A job needing more copying than this run allows is DEFERRED
                     // before anything is created: the next run starts it fresh.
                     if (totalBytes > copyBudget)
                     {
                         detail = "this run's copy limit is reached";
-                        return 9;       // temporary
+                        return ExitCodes.Busy;       // temporary
                     }
 
                     // Creating a job is the serialized act. Existing jobs do
@@ -213,7 +213,7 @@ namespace Evlera.Helper
                         {
                             detail = "another hide is being recorded";
                             return jobCreationErr == 32
-                                ? 9 : 6;
+                                ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                         }
                         // No shortcut is held by a second job record.
                         string heldBy = HeldElsewhere(store, jobId, job, log,
@@ -221,7 +221,7 @@ namespace Evlera.Helper
                         if (cjUnknown)
                         {
                             detail = "a job record could not be read";
-                            return 9;   // temporary: try again later
+                            return ExitCodes.Busy;   // temporary: try again later
                         }
                         if (heldBy != null)
                         {
@@ -233,12 +233,12 @@ namespace Evlera.Helper
                             });
                             detail = "already hidden by another job: "
                                 + Path.GetFileName(heldPath);
-                            return 5;
+                            return ExitCodes.BadRequest;
                         }
                         if (!store.SaveJob(job, store.SealLog))
                         {
                             detail = "the job record could not be written";
-                            return 4;   // cannot durably record it: refuse
+                            return ExitCodes.Refused;   // cannot durably record it: refuse
                         }
                     }
                     log.Write("job-created", new Dictionary<string, object>
@@ -252,7 +252,7 @@ namespace Evlera.Helper
                     log.Write("schedule-failed-nothing-hidden",
                         new Dictionary<string, object> { { "jobId", jobId } });
                     detail = "the restore tasks could not be registered; nothing was hidden";
-                    return 6;       // temporary: nothing was hidden, try later
+                    return ExitCodes.ScheduleFailed;       // temporary: nothing was hidden, try later
                 }
                 File.WriteAllText(store.SchedulePath(jobId),
                     job.RestoreAt, new UTF8Encoding(false));
@@ -279,7 +279,7 @@ namespace Evlera.Helper
                         { "note", "nothing was moved; the shortcuts are untouched" }
                     });
                     detail = "the backup folder is not usable";
-                    return 4;
+                    return ExitCodes.Refused;
                 }
 
                 List<Policy.Location> roots = Policy.AllowedRoots(job.RequesterHome);
@@ -296,7 +296,7 @@ namespace Evlera.Helper
                         if (it.ItemState == "refused-in-memory")
                         {
                             detail = "the job record could not be sealed";
-                            return 4;
+                            return ExitCodes.Refused;
                         }
                         continue;
                     }
@@ -404,7 +404,7 @@ namespace Evlera.Helper
                                 { "note", "record could not be sealed; original NOT removed so it stays restorable" }
                             });
                             detail = "the job record could not be sealed";
-                            return 4;
+                            return ExitCodes.Refused;
                         }
 
                         string delErr = held.DeleteThroughHandle();
@@ -433,7 +433,7 @@ namespace Evlera.Helper
                 if (wentOver)
                 {
                     detail = "this run's copy limit is reached";
-                    return 9;       // temporary
+                    return ExitCodes.Busy;       // temporary
                 }
 
                 bool allHidden = job.Items.All(i => i.ItemState == "hidden");
@@ -448,7 +448,7 @@ namespace Evlera.Helper
                 {
                     log.Write("apply-done", new Dictionary<string, object>
                     { { "jobId", jobId } });
-                    return 0;
+                    return ExitCodes.Ok;
                 }
                 log.Write("apply-partial", new Dictionary<string, object>
                 { { "jobId", jobId },
@@ -456,7 +456,7 @@ namespace Evlera.Helper
                   { "total", job.Items.Count } });
                 // Partial ≠ failure: never stops the next run from restoring
                 // what DID hide.
-                return 7;
+                return ExitCodes.Partial;
             }
         }
 

@@ -735,7 +735,7 @@ namespace Evlera.Helper
                     log.Write("task-present-or-unknown", new Dictionary<string, object>
                     { { "task", spec.Name }, { "state", info.State.ToString() },
                       { "error", info.Error } });
-                    return 4;
+                    return ExitCodes.Refused;
                 }
             }
             return ExitCodes.Ok;

@@ -37,12 +37,12 @@ namespace Evlera.Helper
                 else if (a == "--wait-ms" && i + 1 < args.Length)
                 {
                     if (!int.TryParse(args[++i], NumberStyles.None, CultureInfo.InvariantCulture, out waitMs)
-                        || waitMs > 600000) { Usage(); return 2; }
+                        || waitMs > 600000) { Usage(); return ExitCodes.BadArgument; }
                 }
                 else if (a == "--owner-pid" && i + 1 < args.Length)
                 {
                     if (!int.TryParse(args[++i], NumberStyles.None, CultureInfo.InvariantCulture, out owner)
-                        || owner <= 0) { Usage(); return 2; }
+                        || owner <= 0) { Usage(); return ExitCodes.BadArgument; }
                 }
                 else if (a == "--register-tasks")     mode = "register-tasks";
                 else if (a == "--publish-markers")    mode = "publish-markers";
@@ -62,14 +62,14 @@ namespace Evlera.Helper
                         Environment.SpecialFolder.CommonApplicationData))));
                     Console.WriteLine(Convert.ToBase64String(
                         System.Text.Encoding.UTF8.GetBytes(Environment.SystemDirectory)));
-                    return 0;
+                    return ExitCodes.Ok;
                 }
-                else if (a == "--version")            { Console.WriteLine(Version); return 0; }
-                else                                  { Usage(); return 2; }
+                else if (a == "--version")            { Console.WriteLine(Version); return ExitCodes.Ok; }
+                else                                  { Usage(); return ExitCodes.BadArgument; }
             }
 
-            if (mode == null) { Usage(); return 2; }
-            if ((mode == "close-gate" || mode == "open-gate") && owner == 0) { Console.Error.WriteLine("--" + mode + " needs --owner-pid"); return 2; }
+            if (mode == null) { Usage(); return ExitCodes.BadArgument; }
+            if ((mode == "close-gate" || mode == "open-gate") && owner == 0) { Console.Error.WriteLine("--" + mode + " needs --owner-pid"); return ExitCodes.BadArgument; }
             switch (mode) { case "close-gate": case "open-gate": case "store-trusted": case "wait-helpers": case "secure-store": case "stage-helper": case "tasks-absent": case "retire-apply": case "remove-tasks": case "register-tasks": case "publish-markers": case "restore-all": control = true; break; }
 
             Store store;
@@ -91,9 +91,9 @@ namespace Evlera.Helper
                     if (installing) { try { store.EnsureLayout(); } catch (Exception e) { Console.Error.WriteLine("cannot open store: " + e.Message); return 2; } }
                     else if (mode != "secure-store" && mode != "tasks-absent" && mode != "wait-helpers" && mode != "remove-tasks")
                     {
-                        // E_REFUSED (11) keeps it a refusal rather than a helper failure.
+                        // StoreNotTrusted (11) keeps it a refusal rather than a helper failure.
                         log.Write("store-not-trusted", new Dictionary<string, object> { { "reason", unsigned } });
-                        return 11;
+                        return ExitCodes.StoreNotTrusted;
                     }
                 }
 
@@ -116,7 +116,7 @@ namespace Evlera.Helper
                         if (gate == null)
                         {
                             log.Write("restore-all-gate-unavailable", new Dictionary<string, object> { { "error", exErr }, { "waitedMs", waitMs } });
-                            return exErr == 32 ? 9 : 6;
+                            return exErr == 32 ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                         }
                         break;
                 }
@@ -175,7 +175,7 @@ namespace Evlera.Helper
                             {
                                 foreach (string f in aclFind) log.Write("store-acl-bad", new Dictionary<string, object> { { "finding", f } });
                                 log.Write("register-tasks-acl-refused", new Dictionary<string, object> { { "findings", aclFind.Count }, { "note", "store is not protected; no key, no tasks, and no NEW marker. Nothing was deleted - a previous version's marker is left in place so an uninstall can still restore." } });
-                                return 6;
+                                return ExitCodes.ScheduleFailed;
                             }
 
                             // Without a key a hide could not be restored.
@@ -188,7 +188,7 @@ namespace Evlera.Helper
                                 foreach (string f in stateFind) log.Write("state-acl-bad", new Dictionary<string, object> { { "finding", f } });
                                 log.Write("register-tasks-state-refused", new Dictionary<string, object> { { "findings", stateFind.Count }, { "note", "the key folder is readable by ordinary users; no tasks registered" } });
                                 Install.RetireApply(store, log);
-                                return 6;
+                                return ExitCodes.ScheduleFailed;
                             }
 
                             bool tasksOk = Schedule.EnsureGlobalTasks(store, Version, log);
@@ -200,17 +200,17 @@ namespace Evlera.Helper
                             if (!keyOk)
                             {
                                 log.Write("register-tasks-no-key", new Dictionary<string, object> { { "tasksRegistered", tasksOk }, { "note", "reporting failure: without a key a hide could not be restored" } });
-                                return 6;
+                                return ExitCodes.ScheduleFailed;
                             }
-                            return tasksOk ? 0 : 6;
+                            return tasksOk ? ExitCodes.Ok : ExitCodes.ScheduleFailed;
 
                         case "remove-tasks":
-                            return Schedule.RemoveGlobalTasks(log) ? 0 : 6;
+                            return Schedule.RemoveGlobalTasks(log) ? ExitCodes.Ok : ExitCodes.ScheduleFailed;
 
 
                         default:
                             Usage();
-                            return 2;
+                            return ExitCodes.BadArgument;
                     }
                 }
             }

@@ -13,7 +13,7 @@ namespace Evlera.Helper
         {
             // Filter by safety before any work: what gets acted on must BE a job id, not
             // merely shaped like one.
-            if (onlyJobId != null && !Ids.IsValidReqId(onlyJobId)) return 2;
+            if (onlyJobId != null && !Ids.IsValidReqId(onlyJobId)) return ExitCodes.BadArgument;
 
             // One clock for the whole pass, so "now" cannot move under the comparison.
             DateTime nowUtc = DateTime.UtcNow;
@@ -28,8 +28,8 @@ namespace Evlera.Helper
             // a PROVEN-missing file is told back as such.
             if (onlyJobId != null && loaded.Count == 0)
             {
-                if (!File.Exists(Path.Combine(store.JobsDir, onlyJobId + ".json"))) return 3;
-                return 7;   // the record is there but nothing could be read - not done
+                if (!File.Exists(Path.Combine(store.JobsDir, onlyJobId + ".json"))) return ExitCodes.NoRequest;
+                return ExitCodes.Partial;   // the record is there but nothing could be read - not done
             }
             log.Write("scan", new Dictionary<string, object> { { "records", loaded.Count } });
 
@@ -259,8 +259,8 @@ namespace Evlera.Helper
             });
             // A targeted retry that left an item hidden, or that could not account for one,
             // must NOT read as resolved.
-            if (ignoreDeadline && (stillHidden > 0 || unreadableNow > 0 || skipped > 0 || untrusted > 0)) return 7;
-            return 0;
+            if (ignoreDeadline && (stillHidden > 0 || unreadableNow > 0 || skipped > 0 || untrusted > 0)) return ExitCodes.Partial;
+            return ExitCodes.Ok;
         }
 
         /// <summary>
@@ -270,7 +270,7 @@ namespace Evlera.Helper
         /// </summary>
         public static int CancelDeadline(Store store, string jobId, string expectedRequesterSid, Log log)
         {
-            if (!Ids.IsValidReqId(jobId)) return 2;
+            if (!Ids.IsValidReqId(jobId)) return ExitCodes.BadArgument;
 
             int err;
             using (var L = store.TryLock(jobId, out err))
@@ -279,7 +279,7 @@ namespace Evlera.Helper
                 {
                     // 32 = someone ELSE's handle - busy. Anything else stopped us reading.
                     log.Write("cancel-deadline-lock-unavailable", new Dictionary<string, object> { { "jobId", jobId }, { "error", err } });
-                    return err == 32 ? 9 : 6;
+                    return err == 32 ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                 }
 
                 var loaded = store.ReadJobLoaded(jobId);
@@ -287,7 +287,7 @@ namespace Evlera.Helper
                 {
                     // A file that is there but cannot be read must be told apart from a
                     // file that is GONE. "Missing" is reserved for a proven-absent file.
-                    return File.Exists(Path.Combine(store.JobsDir, jobId + ".json")) ? 7 : 3;
+                    return File.Exists(Path.Combine(store.JobsDir, jobId + ".json")) ? ExitCodes.Partial : ExitCodes.NoRequest;
                 }
                 var job = loaded.Record;
 
@@ -297,7 +297,7 @@ namespace Evlera.Helper
                 if (!string.Equals(job.JobId, jobId, StringComparison.OrdinalIgnoreCase) ||
                     job.RequesterSid != expectedRequesterSid ||
                     job.SchemaVersion > 3 || !JobStates.IsKnownJobState(job.State))
-                    return 4;
+                    return ExitCodes.Refused;
 
                 // A record written by someone else - or one nobody can show was
                 // written by us - must not be made harmless and then reported as
@@ -310,18 +310,18 @@ namespace Evlera.Helper
                 {
                     log.Write("cancel-deadline-untrusted", new Dictionary<string, object>
                         { { "jobId", jobId }, { "reason", sealReason ?? ownerReason } });
-                    return 4;
+                    return ExitCodes.Refused;
                 }
 
                 // Already finished, or already without a deadline ("only when you ask"):
                 // there is nothing further to clear.
                 if (job.State == "restored" || (job.SchemaVersion >= 2 && string.IsNullOrWhiteSpace(job.RestoreAt)))
-                    return 0;
+                    return ExitCodes.Ok;
 
                 // schema 2 is what marks the field as meaning what it says.
                 job.SchemaVersion = Math.Max(job.SchemaVersion, 2);
                 job.RestoreAt = "";
-                if (!store.SaveJob(job, log)) return 7;
+                if (!store.SaveJob(job, log)) return ExitCodes.Partial;
 
                 // Failing to remove the marker is logged and survived: the record is
                 // already untimed.
@@ -336,7 +336,7 @@ namespace Evlera.Helper
                 }
 
                 log.Write("deadline-cancelled", new Dictionary<string, object> { { "jobId", jobId } });
-                return 0;
+                return ExitCodes.Ok;
             }
         }
 
