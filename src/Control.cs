@@ -39,7 +39,7 @@ namespace Evlera.Helper
             {
                 int why;
                 using (Store.LockHandle held = store.TryLock(jobId, out why))
-                    if (held == null && why == 32) { detail = "another helper is working on this job"; return ExitCodes.Busy; }
+                    if (held == null && why == Paths.Native.ERROR_SHARING_VIOLATION) { detail = "another helper is working on this job"; return ExitCodes.Busy; }
                 detail = "not every shortcut could be put back";
             }
             else if (torun == ExitCodes.Busy) detail = "another helper is working on this job";

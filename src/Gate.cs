@@ -98,7 +98,7 @@ namespace Evlera.Helper
                 }
 
                 uint attrs = GetFileAttributesW(file);
-                if (attrs == uint.MaxValue || (attrs & 0x10u) != 0u || (attrs & 0x400u) != 0u)
+                if (attrs == uint.MaxValue || (attrs & Paths.Native.FILE_ATTRIBUTE_DIRECTORY) != 0u || (attrs & Paths.Native.FILE_ATTRIBUTE_REPARSE_POINT) != 0u)
                 {
                     why = file + ": is not an ordinary file";
                     return false;

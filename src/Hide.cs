@@ -35,7 +35,7 @@ namespace Evlera.Helper
             {
                 if (lk == null)
                 {
-                    if (dummyExit == 32)
+                    if (dummyExit == Paths.Native.ERROR_SHARING_VIOLATION)
                     {
                         log.Write("lock-denied", new Dictionary<string, object>
                         { { "jobId", jobId }, { "error", dummyExit },
@@ -128,7 +128,7 @@ namespace Evlera.Helper
                         if (jobCreation == null)
                         {
                             detail = "another hide is being recorded";
-                            return cjErr == 32 ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
+                            return cjErr == Paths.Native.ERROR_SHARING_VIOLATION ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                         }
                         string heldBy = HeldElsewhere(store, jobId, job, log,
                             out string heldPath, out bool cjUnknown);
@@ -190,7 +190,7 @@ namespace Evlera.Helper
                     }
                     // A job that can never fit one run must not create a record
                     // and back up a little before giving up forever.
-                    if (totalBytes > 16777216L)
+                    if (totalBytes > Limits.MaxRequestCopyBytes)
                     {
                         log.Write("hide-refused-too-large", new Dictionary<string, object>
                         { { "jobId", jobId }, { "bytes", totalBytes } });
@@ -212,7 +212,7 @@ namespace Evlera.Helper
                         if (jobCreation == null)
                         {
                             detail = "another hide is being recorded";
-                            return jobCreationErr == 32
+                            return jobCreationErr == Paths.Native.ERROR_SHARING_VIOLATION
                                 ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                         }
                         // No shortcut is held by a second job record.
@@ -756,7 +756,7 @@ namespace Evlera.Helper
 
                 if (!it.WasHidden.HasValue)
                 {
-                    it.WasHidden = (held.Attributes & 2u) != 0;
+                    it.WasHidden = (held.Attributes & Paths.Native.FILE_ATTRIBUTE_HIDDEN) != 0;
                     if (!store.SaveJob(job, store.SealLog))
                     {
                         // The original hidden flag could not be written: do
@@ -772,12 +772,12 @@ namespace Evlera.Helper
                     }
                 }
 
-                bool hidden = (held.Attributes & 2u) != 0;
+                bool hidden = (held.Attributes & Paths.Native.FILE_ATTRIBUTE_HIDDEN) != 0;
                 if (!hidden)
                 {
                     bool setReported = held.TrySetHidden(true,
                         out uint newAttrs, out bool attrsRead, out string attrCallerError);
-                    if (!attrsRead || (newAttrs & 2u) == 0)
+                    if (!attrsRead || (newAttrs & Paths.Native.FILE_ATTRIBUTE_HIDDEN) == 0)
                     {
                         it.ItemState = "failed";
                         store.SaveJob(job);

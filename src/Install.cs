@@ -151,7 +151,7 @@ namespace Evlera.Helper
                 return ExitCodes.BadArgument;
             }
             bool verified = Schedule.AllVerified(log);
-            bool key = Fs.Probe(System.IO.Path.Combine(store.StateDir, "records.key"))
+            bool key = Fs.Probe(Seal.KeyPath(store))
                 == Fs.Presence.Present;
             if (!verified || !key)
             {
@@ -168,7 +168,7 @@ namespace Evlera.Helper
                 log.Write("publish-current-failed", new Dictionary<string, object>
                 { { "error", error } }); RetireApply(store, log); return ExitCodes.ScheduleFailed;
             }
-            string text = ApplyMagic + "\nversion=" + version + "\nprotocol=2\nhelper=1.0.2\n";
+            string text = ApplyMagic + "\nversion=" + version + "\nprotocol=" + QueueRequest.Protocol + "\nhelper=" + Program.Version + "\n";
             if (!WriteAtomically(ApplyPath(store), text, out error))
             {
                 log.Write("publish-apply-failed", new Dictionary<string, object>
@@ -267,7 +267,7 @@ namespace Evlera.Helper
         {
             return CreateFileW(p, FILE_READ_DATA | READ_CONTROL | READ_ATTRIBUTES
                 | WRITE_DAC | (toOwn ? WRITE_OWNER : 0u),
-                SHARE_READ_WRITE, IntPtr.Zero, 3 /*OPEN_EXISTING*/,
+                SHARE_READ_WRITE, IntPtr.Zero, Paths.Native.OPEN_EXISTING,
                 BACKUP_SEMANTICS | OPEN_REPARSE_POINT, IntPtr.Zero);
         }
 
@@ -315,8 +315,8 @@ namespace Evlera.Helper
                     c.Failed++;
                     return false;
                 }
-                bool isDir = (info.FileAttributes & 0x10u /*DIRECTORY*/) != 0;
-                bool reparse = (info.FileAttributes & 0x400u /*REPARSE_POINT*/) != 0;
+                bool isDir = (info.FileAttributes & Paths.Native.FILE_ATTRIBUTE_DIRECTORY) != 0;
+                bool reparse = (info.FileAttributes & Paths.Native.FILE_ATTRIBUTE_REPARSE_POINT) != 0;
                 // What has been opened has to be what the name under it names.
                 // Reading back how it was opened, rather than testing ahead of
                 // the open, is what keeps a directory swapped in between from
@@ -383,8 +383,8 @@ namespace Evlera.Helper
             if (hd.IsInvalid) return hd;
             Paths.Native.BY_HANDLE_FILE_INFORMATION info;
             bool ok = Paths.Native.GetFileInformationByHandle(hd.DangerousGetHandle(), out info)
-                && (info.FileAttributes & 0x10u /*DIRECTORY*/) != 0
-                && (info.FileAttributes & 0x400u /*REPARSE_POINT*/) == 0;
+                && (info.FileAttributes & Paths.Native.FILE_ATTRIBUTE_DIRECTORY) != 0
+                && (info.FileAttributes & Paths.Native.FILE_ATTRIBUTE_REPARSE_POINT) == 0;
             if (ok)
             {
                 string opened = Paths.FinalPathOfHandle(hd.DangerousGetHandle());
@@ -599,8 +599,8 @@ namespace Evlera.Helper
                         return refuse("the version folder cannot be opened", ExitCodes.ScheduleFailed);
                     Paths.Native.BY_HANDLE_FILE_INFORMATION info;
                     if (!Paths.Native.GetFileInformationByHandle(hd.DangerousGetHandle(), out info)
-                        || (info.FileAttributes & 0x10u /*DIRECTORY*/) == 0
-                        || (info.FileAttributes & 0x400u /*REPARSE_POINT*/) != 0)
+                        || (info.FileAttributes & Paths.Native.FILE_ATTRIBUTE_DIRECTORY) == 0
+                        || (info.FileAttributes & Paths.Native.FILE_ATTRIBUTE_REPARSE_POINT) != 0)
                         return refuse("the version folder is a link, or not a folder",
                             ExitCodes.StoreNotTrusted);
                     string real = Paths.FinalPathOfHandle(hd.DangerousGetHandle());
@@ -686,7 +686,7 @@ namespace Evlera.Helper
                         bool bad = h.IsInvalid || !Paths.Native.GetFileInformationByHandle(
                                 h.DangerousGetHandle(), out sinfo)
                             || (sinfo.FileAttributes
-                                & (0x400u /*REPARSE_POINT*/ | 0x10u /*DIRECTORY*/)) != 0
+                                & (Paths.Native.FILE_ATTRIBUTE_REPARSE_POINT | Paths.Native.FILE_ATTRIBUTE_DIRECTORY)) != 0
                             || sinfo.NumberOfLinks != 1
                             || !SetDacl(h.DangerousGetHandle(), Sddl(false, false, false), false);
                         if (bad)

@@ -116,7 +116,7 @@ namespace Evlera.Helper
                         if (gate == null)
                         {
                             log.Write("restore-all-gate-unavailable", new Dictionary<string, object> { { "error", exErr }, { "waitedMs", waitMs } });
-                            return exErr == 32 ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
+                            return exErr == Paths.Native.ERROR_SHARING_VIOLATION ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                         }
                         break;
                 }

@@ -42,7 +42,7 @@ namespace Evlera.Helper
         {
             RequestBody body = new RequestBody
             {
-                SchemaVersion = 2,
+                SchemaVersion = Protocol,
                 Method        = Method,
                 ReqId       = ReqId,
                 Action      = "hide",
@@ -65,10 +65,9 @@ namespace Evlera.Helper
                 Paths.Native.FILE_DISPOSITION_INFO info = new Paths.Native.FILE_DISPOSITION_INFO();
                 info.DeleteFile = 1;
                 // The handle is passed straight through while the stream still owns it.
-                // 4 is FileDispositionInfo.
                 if (!Paths.Native.SetFileInformationByHandle(
                         _stream.SafeFileHandle.DangerousGetHandle(),
-                        4,
+                        Paths.Native.FileDispositionInfo,
                         ref info,
                         (uint)System.Runtime.InteropServices.Marshal.SizeOf(typeof(Paths.Native.FILE_DISPOSITION_INFO))))
                     return "error " + System.Runtime.InteropServices.Marshal.GetLastWin32Error().ToString(System.Globalization.CultureInfo.InvariantCulture);

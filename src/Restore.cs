@@ -87,8 +87,8 @@ namespace Evlera.Helper
                 {
                     if (jobLock == null)
                     {
-                        // 32 = another helper holds this job.
-                        if (lockErr == 32)
+                        // A sharing violation: another helper holds this job.
+                        if (lockErr == Paths.Native.ERROR_SHARING_VIOLATION)
                         {
                             log.Write("lock-denied", new Dictionary<string, object>
                                 { { "jobId", job.JobId }, { "error", lockErr }, { "note", "another helper holds this job" } });
@@ -277,9 +277,9 @@ namespace Evlera.Helper
             {
                 if (L == null)
                 {
-                    // 32 = someone ELSE's handle - busy. Anything else stopped us reading.
+                    // A sharing violation is someone ELSE's handle - busy. Anything else stopped us reading.
                     log.Write("cancel-deadline-lock-unavailable", new Dictionary<string, object> { { "jobId", jobId }, { "error", err } });
-                    return err == 32 ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
+                    return err == Paths.Native.ERROR_SHARING_VIOLATION ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                 }
 
                 var loaded = store.ReadJobLoaded(jobId);
@@ -440,10 +440,10 @@ namespace Evlera.Helper
 
                 // Clear the hidden bit only when it is there to clear, and hold the item
                 // unless the attributes read back afterwards show it gone.
-                if ((held.Attributes & (uint)FileAttributes.Hidden) != 0)
+                if ((held.Attributes & Paths.Native.FILE_ATTRIBUTE_HIDDEN) != 0)
                 {
                     bool wrote = held.TrySetHidden(false, out uint after, out bool verified, out string err);
-                    if (!verified || ((after & (uint)FileAttributes.Hidden) != 0))
+                    if (!verified || ((after & Paths.Native.FILE_ATTRIBUTE_HIDDEN) != 0))
                     {
                         it.ItemState = "held"; store.SaveJob(job);
                         log.Write("held-attribute-not-cleared", new Dictionary<string, object>

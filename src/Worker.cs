@@ -13,7 +13,6 @@ namespace Evlera.Helper
         public static int Run(Store store, string helperVersion, Log log, int maxRequests, int maxSeconds)
         {
             // Take the N earliest entries by case-insensitive ordinal ordering, those past the cursor first.
-            int n = 1024;
 
             string cursor = ReadCursor(store);
             StringComparer comparer = StringComparer.OrdinalIgnoreCase;
@@ -30,7 +29,7 @@ namespace Evlera.Helper
                     SortedSet<string> target =
                         (cursor.Length > 0 && comparer.Compare(name, cursor) > 0) ? after : upto;
                     target.Add(name);
-                    if (target.Count > n) target.Remove(target.Max);
+                    if (target.Count > Limits.MaxQueueScan) target.Remove(target.Max);
                 }
             }
             catch (Exception ex)
@@ -43,7 +42,7 @@ namespace Evlera.Helper
             List<string> chosen = new List<string>(after);
             foreach (string name in upto)
             {
-                if (chosen.Count >= n) break;
+                if (chosen.Count >= Limits.MaxQueueScan) break;
                 chosen.Add(name);
             }
 
@@ -69,7 +68,7 @@ namespace Evlera.Helper
             try
             {
                 // Pass one: look at every entry, answer what can be answered now.
-                long copyBudget = 67108864L;
+                long copyBudget = Limits.MaxRunCopyBytes;
 
                 foreach (string name in chosen)
                 {
