@@ -33,17 +33,17 @@ namespace Evlera.Helper
                 return ExitCodes.Refused;
             }
 
-            int torun = action == "restore" ? Restore.Run(store, 3, log, true, jobId, requesterSid)
+            int outcome = action == "restore" ? Restore.Run(store, 3, log, true, jobId, requesterSid)
                                             : Restore.CancelDeadline(store, jobId, requesterSid, log);
-            if (action == "restore" && torun == ExitCodes.Partial)
+            if (action == "restore" && outcome == ExitCodes.Partial)
             {
                 int why;
                 using (Store.LockHandle held = store.TryLock(jobId, out why))
                     if (held == null && why == Paths.Native.ERROR_SHARING_VIOLATION) { detail = "another helper is working on this job"; return ExitCodes.Busy; }
                 detail = "not every shortcut could be put back";
             }
-            else if (torun == ExitCodes.Busy) detail = "another helper is working on this job";
-            return torun;
+            else if (outcome == ExitCodes.Busy) detail = "another helper is working on this job";
+            return outcome;
         }
     }
 }

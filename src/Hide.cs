@@ -30,25 +30,25 @@ namespace Evlera.Helper
         {
             copied = 0;
             detail = "";
-            int dummyExit;
-            using (var lk = store.TryLock(jobId, out dummyExit))
+            int lockErr;
+            using (var lk = store.TryLock(jobId, out lockErr))
             {
                 if (lk == null)
                 {
-                    if (dummyExit == Paths.Native.ERROR_SHARING_VIOLATION)
+                    if (lockErr == Paths.Native.ERROR_SHARING_VIOLATION)
                     {
                         log.Write("lock-denied", new Dictionary<string, object>
-                        { { "jobId", jobId }, { "error", dummyExit },
+                        { { "jobId", jobId }, { "error", lockErr },
                           { "note", "another helper holds this job" } });
                         detail = "another helper is working on this job";
                         return ExitCodes.Busy;   // temporary - the other helper finishes first
                     }
-                    string why = dummyExit == 5
+                    string why = lockErr == 5
                         ? "cannot reach the protected store - run this elevated"
-                        : "could not open the job lock, win32 error " + dummyExit;
+                        : "could not open the job lock, win32 error " + lockErr;
                     Console.Error.WriteLine("Evlera helper: " + why);
                     log.Write("lock-unavailable", new Dictionary<string, object>
-                    { { "jobId", jobId }, { "error", dummyExit }, { "note", why } });
+                    { { "jobId", jobId }, { "error", lockErr }, { "note", why } });
                     detail = why;
                     return ExitCodes.ScheduleFailed;   // temporary
                 }
@@ -123,16 +123,16 @@ namespace Evlera.Helper
                     }
                     // Resuming must respect the same rule as starting: the job
                     // cannot be reserved on top of another job's hidden shortcut.
-                    using (var jobCreation = store.TryLockJobCreation(out int cjErr))
+                    using (var jobCreation = store.TryLockJobCreation(out int jobCreationErr))
                     {
                         if (jobCreation == null)
                         {
                             detail = "another hide is being recorded";
-                            return cjErr == Paths.Native.ERROR_SHARING_VIOLATION ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
+                            return jobCreationErr == Paths.Native.ERROR_SHARING_VIOLATION ? ExitCodes.Busy : ExitCodes.ScheduleFailed;
                         }
                         string heldBy = HeldElsewhere(store, jobId, job, log,
-                            out string heldPath, out bool cjUnknown);
-                        if (cjUnknown)
+                            out string heldPath, out bool holdUnknown);
+                        if (holdUnknown)
                         {
                             detail = "a job record could not be read";
                             return ExitCodes.Busy;   // temporary: try again later
@@ -217,8 +217,8 @@ namespace Evlera.Helper
                         }
                         // No shortcut is held by a second job record.
                         string heldBy = HeldElsewhere(store, jobId, job, log,
-                            out string heldPath, out bool cjUnknown);
-                        if (cjUnknown)
+                            out string heldPath, out bool holdUnknown);
+                        if (holdUnknown)
                         {
                             detail = "a job record could not be read";
                             return ExitCodes.Busy;   // temporary: try again later
@@ -698,15 +698,15 @@ namespace Evlera.Helper
             {
                 string approved = req.Items[i];
                 using (var held = PathGuard.OpenVerified(approved, roots,
-                    out string firstRefusalReason, false))
+                    out string refusalReason, false))
                 {
                     if (held == null)
                     {
                         log.Write("item-refused", new Dictionary<string, object>
-                        { { "index", i }, { "reason", firstRefusalReason } });
+                        { { "index", i }, { "reason", refusalReason } });
                         if (firstRefusal.Length == 0)
                             firstRefusal = "item " + (i + 1).ToString(CultureInfo.InvariantCulture)
-                                + ": " + firstRefusalReason;
+                                + ": " + refusalReason;
                         continue;
                     }
 
@@ -744,10 +744,10 @@ namespace Evlera.Helper
                     // WasHidden already recorded = the file stopped being
                     // reachable mid-sequence. That is not "blocked" - it is
                     // a failure: name it and stop here.
-                    bool exists = it.WasHidden.HasValue;
-                    it.ItemState = exists ? "failed" : "blocked";
+                    bool recorded = it.WasHidden.HasValue;
+                    it.ItemState = recorded ? "failed" : "blocked";
                     store.SaveJob(job);
-                    log.Write(exists ? "item-reopen-failed" : "item-blocked",
+                    log.Write(recorded ? "item-reopen-failed" : "item-blocked",
                         new Dictionary<string, object>
                     { { "jobId", jobId }, { "reason", reopenReason },
                       { "method", "attribute" } });

@@ -506,17 +506,17 @@ namespace Evlera.Helper
                         ok &= Secure(store.StateDir, false, false, false, c, log, 0, own: true,
                             ownerOnly: true);
 
-                        bool storeProtected;
+                        bool stateProtected;
                         try
                         {
                             DirectorySecurity ss = new DirectoryInfo(store.StateDir).GetAccessControl();
-                            storeProtected = ss.AreAccessRulesProtected;
+                            stateProtected = ss.AreAccessRulesProtected;
                         }
                         catch (Exception)
                         {
-                            storeProtected = true;   // unreadable means not re-walked into
+                            stateProtected = true;   // unreadable means not re-walked into
                         }
-                        if (!storeProtected)
+                        if (!stateProtected)
                         {
                             ok &= Secure(store.StateDir, false, false, false, c, log, 0);
                             ok &= Secure(store.IntakeDir, false, false, false, c, log, 0);
@@ -693,13 +693,13 @@ namespace Evlera.Helper
                             return refuse("the staged helper's permissions could not be set",
                                 ExitCodes.ScheduleFailed);
                     }
-                    List<string> rules2 = AclCheck.InspectOne(dest);
-                    if (rules2.Count != 0)
-                        return refuse("the staged helper: " + rules2[0],
+                    List<string> stagedRules = AclCheck.InspectOne(dest);
+                    if (stagedRules.Count != 0)
+                        return refuse("the staged helper: " + stagedRules[0],
                             ExitCodes.StoreNotTrusted);
-                    string staged2Owner;
-                    if (Store.CheckOwner(dest, out staged2Owner) != Store.OwnerVerdict.Trusted)
-                        return refuse("the staged helper: " + staged2Owner,
+                    string stagedOwner;
+                    if (Store.CheckOwner(dest, out stagedOwner) != Store.OwnerVerdict.Trusted)
+                        return refuse("the staged helper: " + stagedOwner,
                             ExitCodes.StoreNotTrusted);
                     if (Store.Sha256Of(dest) != expected)
                         return refuse("the staged helper does not match the source",

@@ -86,13 +86,13 @@ namespace Evlera.Helper
                 // secure-store, tasks-absent, wait-helpers and remove-tasks may go on.
                 if (control)
                 {
-                    string unsigned; bool installing = Install.PlaceIsSound(store, directories, out unsigned) && Gate.StoreIsTrusted(store, out unsigned);
-                    if (!installing) log.ConsoleOnly();
-                    if (installing) { try { store.EnsureLayout(); } catch (Exception e) { Console.Error.WriteLine("cannot open store: " + e.Message); return 2; } }
+                    string reason; bool storeTrusted = Install.PlaceIsSound(store, directories, out reason) && Gate.StoreIsTrusted(store, out reason);
+                    if (!storeTrusted) log.ConsoleOnly();
+                    if (storeTrusted) { try { store.EnsureLayout(); } catch (Exception e) { Console.Error.WriteLine("cannot open store: " + e.Message); return 2; } }
                     else if (mode != "secure-store" && mode != "tasks-absent" && mode != "wait-helpers" && mode != "remove-tasks")
                     {
                         // StoreNotTrusted (11) keeps it a refusal rather than a helper failure.
-                        log.Write("store-not-trusted", new Dictionary<string, object> { { "reason", unsigned } });
+                        log.Write("store-not-trusted", new Dictionary<string, object> { { "reason", reason } });
                         return ExitCodes.StoreNotTrusted;
                     }
                 }

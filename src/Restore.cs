@@ -170,7 +170,7 @@ namespace Evlera.Helper
                             { { "jobId", job.JobId }, { "secondsLeft", (int)(deadline - nowUtc).TotalSeconds } });
                         continue;
                     }
-                    bool anyHidden0 = job.Items.Any(i =>
+                    bool anyHidden = job.Items.Any(i =>
                         i.ItemState == "hidden" ||
                         i.ItemState == "held"   ||
                         i.ItemState == "backedUp" ||
@@ -179,7 +179,7 @@ namespace Evlera.Helper
                         (i.IsAttribute && i.WasHidden != null));
                     // The full closed set, not only the two states the job was LAST seen in.
                     bool hideFinished = job.State != "pending" && job.State != "scheduled" && job.State != "hiding";
-                    if (!anyHidden0)
+                    if (!anyHidden)
                     {
                         if (!hideFinished)
                         {
@@ -273,9 +273,9 @@ namespace Evlera.Helper
             if (!Ids.IsValidReqId(jobId)) return ExitCodes.BadArgument;
 
             int err;
-            using (var L = store.TryLock(jobId, out err))
+            using (var jobLock = store.TryLock(jobId, out err))
             {
-                if (L == null)
+                if (jobLock == null)
                 {
                     // A sharing violation is someone ELSE's handle - busy. Anything else stopped us reading.
                     log.Write("cancel-deadline-lock-unavailable", new Dictionary<string, object> { { "jobId", jobId }, { "error", err } });
@@ -567,12 +567,12 @@ namespace Evlera.Helper
                     continue;
                 }
 
-                var targetS = ConfirmTarget(it);
-                if (targetS.BackupOk && !targetS.ParentOk) {
+                var target = ConfirmTarget(it);
+                if (target.BackupOk && !target.ParentOk) {
                     keep = true; it.ItemState = "held"; store.SaveJob(job);
-                    log.Write("held-parent-unverified", new Dictionary<string, object>{{"jobId",job.JobId},{"reason",targetS.Reason}}); continue;
+                    log.Write("held-parent-unverified", new Dictionary<string, object>{{"jobId",job.JobId},{"reason",target.Reason}}); continue;
                 }
-                if (targetS.Occupied && !targetS.BackupOk)
+                if (target.Occupied && !target.BackupOk)
                 {
                     // Occupied is not proof we already restored - something else can be
                     // sitting at this path too. Only compare against the same file the
@@ -598,18 +598,18 @@ namespace Evlera.Helper
                         { { "jobId", job.JobId }, { "path", it.OriginalPath } });
                     continue;
                 }
-                if (!targetS.BackupOk)
+                if (!target.BackupOk)
                 {
                     // Neither the original nor a backup - nothing can be copied back.
                     it.ItemState = "failed";
                     store.SaveJob(job);
                     log.Write("no-backup", new Dictionary<string, object>
-                        { { "jobId", job.JobId }, { "reason", targetS.Reason } });
+                        { { "jobId", job.JobId }, { "reason", target.Reason } });
                     continue;
                 }
 
                 // Backup AND original are there.
-                if (targetS.Occupied)
+                if (target.Occupied)
                 {
                     // The copy may have landed but the backup not be gone yet (the
                     // process died mid-restore). Deleting the backup and trusting Occupied
@@ -657,7 +657,7 @@ namespace Evlera.Helper
                 }
 
                 // The backup is only dropped once the written copy is proven by hash.
-                string err = MoveBackupInto(it.BackupPath, it.OriginalPath, targetS.ParentFinal, roots);
+                string err = MoveBackupInto(it.BackupPath, it.OriginalPath, target.ParentFinal, roots);
                 if (err != null)
                 {
                     it.ItemState = "failed";

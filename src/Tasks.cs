@@ -166,7 +166,7 @@ namespace Evlera.Helper
         private const string TaskNs = "http://schemas.microsoft.com/windows/2004/02/mit/task";
         private const int RunAndReadMask = unchecked((int)0xA01200A9);
         private const string Admins = "S-1-5-32-544";
-        private const string System_ = "S-1-5-18";
+        private const string LocalSystem = "S-1-5-18";
         private const string Interactive = "S-1-5-4";
 
         public static List<string> Verify(TaskInfo info, TaskSpec spec, string exe)
@@ -211,7 +211,7 @@ namespace Evlera.Helper
                 else
                 {
                     string user = (principals[0].SelectSingleNode("t:UserId", ns)?.InnerText ?? "").Trim();
-                    if (user != System_ && !user.Equals("SYSTEM", StringComparison.OrdinalIgnoreCase) &&
+                    if (user != LocalSystem && !user.Equals("SYSTEM", StringComparison.OrdinalIgnoreCase) &&
                         !user.Equals(@"NT AUTHORITY\SYSTEM", StringComparison.OrdinalIgnoreCase))
                         problems.Add("does not run as SYSTEM: " + user);
                 }
@@ -230,7 +230,7 @@ namespace Evlera.Helper
             {
                 var sd = new RawSecurityDescriptor(info.Sddl);
                 string owner = sd.Owner?.Value ?? "";
-                if (owner != Admins && owner != System_) problems.Add("owned by " + (owner.Length == 0 ? "nobody" : owner));
+                if (owner != Admins && owner != LocalSystem) problems.Add("owned by " + (owner.Length == 0 ? "nobody" : owner));
                 if (sd.DiscretionaryAcl == null)
                     problems.Add("has no access list (everyone may change it)");
                 else
@@ -243,7 +243,7 @@ namespace Evlera.Helper
                         if ((c.AceFlags & AceFlags.InheritOnly) != 0) { problems.Add("has an entry that does not apply to the task itself (inherit-only)"); continue; }
                         string sid = c.SecurityIdentifier.Value;
                         bool runAndRead = (c.AccessMask & 0x1200A9) == 0x1200A9 || (c.AccessMask & unchecked((int)0xA0000000)) == unchecked((int)0xA0000000) || (c.AccessMask & 0x10000000) != 0;
-                        if (sid == Admins || sid == System_) continue;
+                        if (sid == Admins || sid == LocalSystem) continue;
                         if (spec.InteractiveMayRun && sid == Interactive && (c.AccessMask & ~RunAndReadMask) == 0)
                         { if (runAndRead) interactiveRuns = true; continue; }
                         problems.Add("grants 0x" + c.AccessMask.ToString("X", CultureInfo.InvariantCulture) + " to " + sid);

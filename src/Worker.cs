@@ -61,7 +61,7 @@ namespace Evlera.Helper
                     waitingHideJobs[Ids.DeriveJobId(rid.ToLowerInvariant())] = rid.ToLowerInvariant();
             }
 
-            int maxRunSecondsHit = 0;
+            int overRunLimit = 0;
             int inUse = 0, junk = 0, refused = 0, refusalHeld = 0, answered = 0, left = 0;
             List<QueueRequest> requests = new List<QueueRequest>();
 
@@ -75,7 +75,7 @@ namespace Evlera.Helper
                     if (requests.Count >= maxRequests || DateTime.UtcNow >= deadline)
                     {
                         // Left unread; counted so the position is kept.
-                        maxRunSecondsHit++;
+                        overRunLimit++;
                         continue;
                     }
 
@@ -187,7 +187,7 @@ namespace Evlera.Helper
 
             // Move the position past what was looked at. A run that looked at nothing keeps it where it was.
             if (last.Length > 0 || chosen.Count == 0)
-                WriteCursor(store, (maxRunSecondsHit > 0 || moreInQueue) ? last : "", log);
+                WriteCursor(store, (overRunLimit > 0 || moreInQueue) ? last : "", log);
             else
                 log.Write("queue-run-looked-at-nothing", new Dictionary<string, object>
                 {
@@ -206,7 +206,7 @@ namespace Evlera.Helper
                 { "refusalsHeld", refusalHeld },
                 { "inUse", inUse },
                 { "junk", junk },
-                { "overRunLimit", maxRunSecondsHit },
+                { "overRunLimit", overRunLimit },
                 { "moreInQueue", moreInQueue },
                 { "inQueue", inQueue },
             });
