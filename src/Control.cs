@@ -17,7 +17,7 @@ namespace Evlera.Helper
             Store.LoadedJob found = store.ReadJobLoaded(jobId);
             if (found == null)
             {
-                string f = System.IO.Path.Combine(store.JobsDir, jobId + ".json");
+                string f = Path.Combine(store.JobsDir, jobId + ".json");
                 Fs.Presence rp = Fs.Probe(f);
                 if (rp == Fs.Presence.Present) { detail = "the job record cannot be read"; return ExitCodes.Partial; }
                 if (rp == Fs.Presence.Unknown) { detail = "the job record could not be looked up"; return ExitCodes.Busy; }

@@ -54,9 +54,8 @@ namespace Evlera.Helper
                 }
                 log.Write("lock-taken", new Dictionary<string, object> { { "jobId", jobId } });
 
-                JobRecord job;
                 Store.LoadedJob loaded = store.ReadJobLoaded(jobId);
-                job = loaded == null ? null : loaded.Record;
+                JobRecord job = loaded == null ? null : loaded.Record;
                 if (job == null && Fs.Probe(store.JobFilePath(jobId)) != Fs.Presence.Absent)
                 {
                     // Present but not readable (locked, changing, half-written):

@@ -86,12 +86,12 @@ namespace Evlera.Helper
         {
             try
             {
-                string exe = System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule
+                string exe = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule
                     .FileName);
-                string parent = System.IO.Path.GetDirectoryName(exe);
+                string parent = Path.GetDirectoryName(exe);
                 if (Paths.NormalizeForCompare(parent)
                     != Paths.NormalizeForCompare(store.RuntimeDir)) return null;
-                return System.IO.Path.GetFileName(exe);
+                return Path.GetFileName(exe);
             }
             catch (Exception) { return null; }
         }
@@ -107,19 +107,19 @@ namespace Evlera.Helper
             string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                System.IO.File.WriteAllText(tmp, text,
+                File.WriteAllText(tmp, text,
                     new System.Text.UTF8Encoding(false));
                 if (Fs.Probe(path) == Fs.Presence.Absent)
                 {
-                    System.IO.File.Move(tmp, path);
+                    File.Move(tmp, path);
                 }
                 else
                 {
-                    System.IO.File.Replace(tmp, path, null);
+                    File.Replace(tmp, path, null);
                 }
                 // Read back, so that what was written is stated rather than
                 // assumed.
-                if (System.IO.File.ReadAllText(path, System.Text.Encoding.UTF8) != text)
+                if (File.ReadAllText(path, System.Text.Encoding.UTF8) != text)
                 {
                     error = "read back differently"; return false;
                 }
@@ -128,7 +128,7 @@ namespace Evlera.Helper
             catch (Exception exc)
             {
                 error = exc.Message;
-                try { if (Fs.Probe(tmp) != Fs.Presence.Absent) System.IO.File.Delete(tmp); }
+                try { if (Fs.Probe(tmp) != Fs.Presence.Absent) File.Delete(tmp); }
                 catch (Exception) { }
                 return false;
             }
@@ -189,7 +189,7 @@ namespace Evlera.Helper
             string apply = ApplyPath(store);
             try
             {
-                if (Fs.Probe(apply) != Fs.Presence.Absent) System.IO.File.Delete(apply);
+                if (Fs.Probe(apply) != Fs.Presence.Absent) File.Delete(apply);
             }
             catch (Exception exc)
             {
@@ -521,7 +521,7 @@ namespace Evlera.Helper
                             ok &= Secure(store.StateDir, false, false, false, c, log, 0);
                             ok &= Secure(store.IntakeDir, false, false, false, c, log, 0);
                         }
-                        Secure(System.IO.Path.Combine(store.Root, "helper-log.jsonl"),
+                        Secure(Path.Combine(store.Root, "helper-log.jsonl"),
                             false, false, false, c, log, 0);
 
                         if (!ok) return refuse("a folder the store needs could not be secured");
@@ -588,8 +588,8 @@ namespace Evlera.Helper
             {
                 return refuse("own path unknown: " + e.Message, ExitCodes.ScheduleFailed);
             }
-            string dir = System.IO.Path.Combine(store.RuntimeDir, versionDir);
-            string dest = System.IO.Path.Combine(dir, "Evlera.Helper.exe");
+            string dir = Path.Combine(store.RuntimeDir, versionDir);
+            string dest = Path.Combine(dir, "Evlera.Helper.exe");
             try
             {
                 if (Fs.Probe(dir) == Fs.Presence.Absent) Directory.CreateDirectory(dir);

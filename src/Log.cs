@@ -41,7 +41,7 @@ namespace Evlera.Helper
             d["mode"] = _mode;
             d["event"] = ev;
             if (data != null) foreach (KeyValuePair<string, object> kv in data) d[kv.Key] = kv.Value;
-            String line = Json.Line(d);
+            string line = Json.Line(d);
 
             // Handled here, once, rather than guarded at every call site: whether
             // this write may hit the store is a property of the run.
@@ -53,14 +53,12 @@ namespace Evlera.Helper
 
             // up to 40 attempts, 25 ms apart, so a transient failure delays the line
             // rather than dropping it; if all 40 fail the line is lost, tolerably
-            const System.IO.FileShare SHARE = System.IO.FileShare.Read;
             for (int attempt = 0; attempt < 40; attempt++)
             {
                 try
                 {
-                    var stream = new System.IO.FileStream(_path, System.IO.FileMode.Append, System.IO.FileAccess.Write, SHARE);
-                    using (stream)
-                    using (System.IO.StreamWriter w = new System.IO.StreamWriter(stream, new UTF8Encoding(false)))
+                    using (FileStream stream = new FileStream(_path, FileMode.Append, FileAccess.Write, FileShare.Read))
+                    using (StreamWriter w = new StreamWriter(stream, new UTF8Encoding(false)))
                         w.WriteLine(line);
                     return;
                 }
@@ -68,7 +66,6 @@ namespace Evlera.Helper
                 {
                     // The log is evidence, not control flow; a failed attempt must not end the run.
                     System.Threading.Thread.Sleep(25);
-                    continue;
                 }
             }
         }

@@ -126,7 +126,7 @@ namespace Evlera.Helper
                     switch (mode)
                     {
                         case "apply-pending":
-                            Restore.Run(store, 3, log, false, null, null); int requestResult = Worker.Run(store, Version, log, Limits.MaxRequestsPerRun, Limits.MaxRunSeconds); return requestResult;
+                            Restore.Run(store, 3, log, false, null, null); return Worker.Run(store, Version, log, Limits.MaxRequestsPerRun, Limits.MaxRunSeconds);
 
                         case "publish-markers":
                             return Install.PublishMarkers(store, log);

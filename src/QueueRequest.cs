@@ -16,7 +16,7 @@ namespace Evlera.Helper
         public const int OldestProtocol = 1;
         public string Method = "move";
 
-        public System.DateTime CreatedUtc;
+        public DateTime CreatedUtc;
         public string ReqId = "";
         public string Action = "";          // "hide" | "restore" | "cancel"
         public string JobId = "";           // restore and cancel only

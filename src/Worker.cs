@@ -274,7 +274,6 @@ namespace Evlera.Helper
                     AcceptedAt = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture),
                 };
                 if (!Intake.Write(store, record, log)) return Step.Later;
-                LabStop("accepted");
             }
 
             int outcome;
@@ -305,11 +304,8 @@ namespace Evlera.Helper
                     else
                     {
                         outcome = Control.Execute(store, q.Action, q.JobId, q.OwnerSid, q.ReqId, log, out detail);
-
                     }
                 }
-
-                LabStop("executed");
 
                 if (outcome == ExitCodes.Busy)
                 {
@@ -332,13 +328,11 @@ namespace Evlera.Helper
                 {
                     if (!Hide.Settle(store, q.TargetJobId, log)) return Step.Later;
                 }
-                LabStop("settled");
 
                 record.Phase = "done";
                 record.Outcome = outcome;
                 record.Detail = detail ?? "";
                 if (!Intake.Write(store, record, log)) return Step.Later;
-                LabStop("recorded");
             }
 
             return Publish(store, q, outcome, detail, log);
@@ -378,7 +372,6 @@ namespace Evlera.Helper
                 { "outcome", Results.NameOf(outcome) },
                 { "detail", detail ?? "" },
             });
-            LabStop("published");
             // The answer exists, so the entry can go.
             Consume(q, log);
             return Step.Done;
@@ -530,10 +523,6 @@ namespace Evlera.Helper
                 return false;
             TimeSpan age = DateTime.UtcNow - accepted;
             return age >= TimeSpan.Zero && age <= Limits.RetryWindow;
-        }
-
-        private static void LabStop(string step)
-        {
         }
     }
 }
