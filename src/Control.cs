@@ -34,7 +34,7 @@ namespace Evlera.Helper
             }
 
             int outcome = action == "restore" ? Restore.Run(store, 3, log, true, jobId, requesterSid)
-                                            : Restore.CancelDeadline(store, jobId, requesterSid, log);
+                                              : Restore.CancelDeadline(store, jobId, requesterSid, log);
             if (action == "restore" && outcome == ExitCodes.Partial)
             {
                 int why;
